@@ -1,0 +1,11 @@
+namespace TorroLio.Services;
+
+/// <summary>
+/// Result of an update check.
+/// </summary>
+public enum UpdateStatus
+{
+    UpToDate,
+    UpdateAvailable,
+    Error
+}
