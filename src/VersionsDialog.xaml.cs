@@ -51,7 +51,7 @@ public partial class VersionsDialog : Window
         public VersionData Version { get; set; } = new();
     }
 
-    private static string FormatSize(long bytes)
+    internal static string FormatSize(long bytes)
     {
         double v = bytes;
         string[] u = ["B", "KB", "MB", "GB", "TB"];

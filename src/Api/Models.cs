@@ -43,3 +43,62 @@ public sealed class EnsureFolderResponse
     [JsonPropertyName("data")] public FolderData Data { get; set; } = new();
     [JsonPropertyName("created")] public bool Created { get; set; }
 }
+
+public sealed class PlanInfo
+{
+    [JsonPropertyName("name")] public string Name { get; set; } = "";
+    [JsonPropertyName("storage_bytes")] public long StorageBytes { get; set; }
+    [JsonPropertyName("max_file_bytes")] public long? MaxFileBytes { get; set; }
+    [JsonPropertyName("vault")] public bool Vault { get; set; }
+}
+
+public sealed class FolderData
+{
+    [JsonPropertyName("uuid")] public string Uuid { get; set; } = "";
+    [JsonPropertyName("name")] public string Name { get; set; } = "";
+}
+
+public sealed class FileData
+{
+    [JsonPropertyName("uuid")] public string Uuid { get; set; } = "";
+    [JsonPropertyName("name")] public string Name { get; set; } = "";
+    [JsonPropertyName("size_bytes")] public long SizeBytes { get; set; }
+    [JsonPropertyName("mime_type")] public string MimeType { get; set; } = "";
+    [JsonPropertyName("sha256")] public string Sha256 { get; set; } = "";
+    [JsonPropertyName("created_at")] public DateTime CreatedAt { get; set; }
+}
+
+public sealed class VersionData
+{
+    [JsonPropertyName("uuid")] public string Uuid { get; set; } = "";
+    [JsonPropertyName("version")] public int Version { get; set; }
+    [JsonPropertyName("original_name")] public string? OriginalName { get; set; }
+    [JsonPropertyName("size_bytes")] public long SizeBytes { get; set; }
+    [JsonPropertyName("created_at")] public DateTime? CreatedAt { get; set; }
+}
+
+/// A file or folder under the synced folder that changed since the cursor; Path is relative to it.
+public sealed class ChangedFile
+{
+    [JsonPropertyName("uuid")] public string Uuid { get; set; } = "";
+    [JsonPropertyName("path")] public string Path { get; set; } = "";
+    [JsonPropertyName("deleted")] public bool Deleted { get; set; }
+}
+
+public sealed class ChangedFolder
+{
+    [JsonPropertyName("path")] public string Path { get; set; } = "";
+    [JsonPropertyName("deleted")] public bool Deleted { get; set; }
+}
+
+public sealed class ChangesMeta
+{
+    [JsonPropertyName("cursor")] public string? Cursor { get; set; }
+}
+
+public sealed class InboxData
+{
+    [JsonPropertyName("enabled")] public bool Enabled { get; set; }
+    [JsonPropertyName("url")] public string Url { get; set; } = "";
+    [JsonPropertyName("rules")] public InboxRules Rules { get; set; } = new();
+}

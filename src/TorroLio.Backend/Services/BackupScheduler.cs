@@ -17,6 +17,8 @@ public sealed class BackupScheduler
         _ = Loop(_cts.Token);
     }
 
+    public void Stop() => _cts?.Cancel();
+
     async Task Loop(CancellationToken ct)
     {
         while (!ct.IsCancellationRequested)

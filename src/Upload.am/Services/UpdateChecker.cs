@@ -14,7 +14,7 @@ public static class UpdateChecker
         try
         {
             using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(8) };
-            var json = await http.GetStringAsync("https://upload.am/desktop/latest.json");
+            var json = await http.GetStringAsync($"{TorroLio.Api.ApiClient.BaseUrl}/desktop/latest.json");
             using var doc = JsonDocument.Parse(json);
             var remote = doc.RootElement.GetProperty("version").GetString();
 

@@ -9,3 +9,5 @@ public enum UpdateStatus
     UpdateAvailable,
     Error
 }
+
+public sealed record UpdateResult(UpdateStatus Status, string? Version, string? Error);
