@@ -76,8 +76,7 @@ public class ClientTests
         await App.Api.DownloadFileAsync(file.FileUuid, current);
         Assert.Equal("one", File.ReadAllText(current));
         Assert.Equal(2, (await App.Api.ListVersionsAsync(file.FileUuid)).Count);
-        using var http = new HttpClient();
-        Assert.Equal("one", await http.GetStringAsync(await App.Api.GetVersionDownloadUrlAsync(file.FileUuid, version.Uuid)));
+        Assert.Equal("one", await new HttpClient().GetStringAsync(await App.Api.GetVersionDownloadUrlAsync(file.FileUuid, version.Uuid)));
     }
 
     [Fact]

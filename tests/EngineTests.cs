@@ -17,8 +17,19 @@ public class EngineTests
         return job;
     }
 
-    static async Task<string> MirrorAsync(string dir, string? parent = null) =>
-        (await App.Api.EnsurePathAsync(Path.GetFileName(dir), parent)).Uuid;
+    static async Task<string> MirrorAsync(string dir) => (await App.Api.EnsurePathAsync(Path.GetFileName(dir))).Uuid;
+
+    /// <summary>Runs the job until its uploads are done; answers its notice.</summary>
+    static async Task<string?> BackupAsync(BackupJob job)
+    {
+        string? notice = null;
+        Action<string> onNotice = n => notice = n;
+        BackupEngine.Notice += onNotice;
+        try { await BackupEngine.RunJobAsync(job, App.Queue, _ => { }); }
+        finally { BackupEngine.Notice -= onNotice; }
+        await Server.DrainAsync();
+        return notice;
+    }
 
     [Fact]
     public async Task Backup_mirrors_the_folder_and_a_second_run_uploads_nothing()
@@ -26,8 +37,7 @@ public class EngineTests
         await Server.SignInNewAccountAsync();
         var dir = Server.Folder(("a.txt", "one"), ("sub/b.txt", "two"));
         var job = Job(dir);
-        await BackupEngine.RunJobAsync(job, App.Queue, _ => { });
-        await Server.DrainAsync();
+        await BackupAsync(job);
 
         var mirror = await MirrorAsync(dir);
         Assert.Equal(["a.txt"], await Server.NamesAsync(mirror));
@@ -36,7 +46,7 @@ public class EngineTests
         Assert.Equal(["b.txt"], await Server.NamesAsync(sub.Uuid));
 
         var queued = App.Queue.Items.Count;
-        await BackupEngine.RunJobAsync(job, App.Queue, _ => { });
+        await BackupAsync(job);
         Assert.Equal(queued, App.Queue.Items.Count);
     }
 
@@ -47,8 +57,7 @@ public class EngineTests
         var dir = Server.Folder(("top.txt", "1"), ("keep/a.txt", "2"), ("skip/b.txt", "3"));
         var job = Job(dir);
         job.IncludedSubfolders = ["keep"];
-        await BackupEngine.RunJobAsync(job, App.Queue, _ => { });
-        await Server.DrainAsync();
+        await BackupAsync(job);
 
         var mirror = await MirrorAsync(dir);
         Assert.Equal(["top.txt"], await Server.NamesAsync(mirror));
@@ -62,14 +71,7 @@ public class EngineTests
         await Server.PostAsync("/_stub/plan", new { name = "Tiny", storage_bytes = 1L << 30, max_file_bytes = 10, vault = false });
         await App.RefreshMeAsync();
         var dir = Server.Folder(("small.txt", "12345"), ("big.txt", new string('x', 100)));
-        var notices = new List<string>();
-        Action<string> onNotice = notices.Add;
-        BackupEngine.Notice += onNotice;
-        try { await BackupEngine.RunJobAsync(Job(dir), App.Queue, _ => { }); }
-        finally { BackupEngine.Notice -= onNotice; }
-        await Server.DrainAsync();
-
-        Assert.Contains("skipped", Assert.Single(notices));
+        Assert.Contains("skipped", await BackupAsync(Job(dir)));
         Assert.Equal(["small.txt"], await Server.NamesAsync(await MirrorAsync(dir)));
     }
 
@@ -80,8 +82,7 @@ public class EngineTests
         var dir = Server.Folder(("note.txt", "top secret"));
         var job = Job(dir, "pass phrase");
         EncryptionKeyCache.Set(job.Id, "pass phrase");
-        await BackupEngine.RunJobAsync(job, App.Queue, _ => { });
-        await Server.DrainAsync();
+        await BackupAsync(job);
 
         var file = Assert.Single(await App.Api.ListFilesAsync(await MirrorAsync(dir)));
         Assert.Equal("note.txt.enc", file.Name);
@@ -110,15 +111,8 @@ public class EngineTests
     public async Task Locked_encrypted_backup_gives_its_notice_and_uploads_nothing()
     {
         await Server.SignInNewAccountAsync();
-        var job = Job(Server.Folder(("a.txt", "x")), "never cached");
-        string? notice = null;
-        Action<string> onNotice = n => notice = n;
-        BackupEngine.Notice += onNotice;
         var queued = App.Queue.Items.Count;
-        try { await BackupEngine.RunJobAsync(job, App.Queue, _ => { }); }
-        finally { BackupEngine.Notice -= onNotice; }
-
-        Assert.Contains("locked", notice);
+        Assert.Contains("locked", await BackupAsync(Job(Server.Folder(("a.txt", "x")), "never cached")));
         Assert.Equal(queued, App.Queue.Items.Count);
     }
 

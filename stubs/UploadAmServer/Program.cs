@@ -70,11 +70,8 @@ sealed class Share
     public required Account A;
     public required List<string> Files;
     public string? Password, Title;
-    public int? Max;
     public int Count;
-    public bool Burn;
     public DateTime Created = DateTime.UtcNow;
-    public DateTime? Expires;
 }
 
 sealed class Ctx(Stub stub, HttpContext h, JsonElement body)
@@ -125,8 +122,7 @@ sealed class Stub(WebApplication app)
 
     static object Data(object o) => new { data = o };
     static object FileJson(Node n) => new { n.Uuid, n.Name, SizeBytes = n.Size, MimeType = n.Mime, Sha256 = n.Sha, CreatedAt = n.Created };
-    static object ShareJson(Ctx c, Share s) => new { s.Uuid, Url = $"{c.Base}/s/{s.Uuid}", s.Title, PasswordProtected = s.Password != null, MaxDownloads = s.Max,
-        DownloadCount = s.Count, BurnAfterDownload = s.Burn, Revoked = false, ExpiresAt = s.Expires, CreatedAt = s.Created };
+    static object ShareJson(Ctx c, Share s) => new { s.Uuid, Url = $"{c.Base}/s/{s.Uuid}", s.Title, PasswordProtected = s.Password != null, DownloadCount = s.Count, CreatedAt = s.Created };
     static object InboxJson(Ctx c) => Data(new { enabled = c.A.InboxOn, url = $"{c.Base}/i/{c.A.InboxToken}", rules = c.A.Rules });
     object Me(Ctx c, List<string>? codes = null)
     {
@@ -364,12 +360,11 @@ sealed class Stub(WebApplication app)
 
         Api("POST", "/api/shares", c =>
         {
-            var (files, ttl) = (c.Strs("file_uuids").Select(id => Get(c.A, id).Uuid).Distinct().ToList(), c.S("ttl") ?? "");
+            var files = c.Strs("file_uuids").Select(id => Get(c.A, id).Uuid).Distinct().ToList();
             var s = new Share
             {
-                A = c.A, Files = files.Count > 0 ? files : throw No(400, "Pick at least one file."), Password = c.S("password") is { Length: > 0 } p ? p : null,
-                Title = c.S("title"), Max = (int?)c.L("max_downloads"), Burn = c.B("burn_after_download") ?? false,
-                Expires = ttl == "" ? null : int.TryParse(ttl[..^1], out var k) && ttl[^1] is 'h' or 'd' ? DateTime.UtcNow.AddHours(ttl[^1] == 'd' ? k * 24 : k) : throw No(400, "Unknown ttl."),
+                A = c.A, Files = files.Count > 0 ? files : throw No(400, "Pick at least one file."),
+                Password = c.S("password") is { Length: > 0 } p ? p : null, Title = c.S("title"),
             };
             return Data(ShareJson(c, _shares[s.Uuid] = s));
         });
@@ -383,7 +378,6 @@ sealed class Stub(WebApplication app)
         Api("GET", "/s/{uuid}", c =>
         {
             var s = _shares.GetValueOrDefault(c.R("uuid")) ?? throw No(404, "This link does not exist.");
-            if (s.Expires < DateTime.UtcNow || s.Count >= s.Max || s.Burn && s.Count > 0) throw No(410, "This link has ended.");
             if (s.Password != null && c.Q("password") != s.Password) throw No(403, "This link needs its password.");
             var id = c.Q("file") ?? s.Files[0];
             var n = Get(s.A, s.Files.Contains(id) ? id : "");

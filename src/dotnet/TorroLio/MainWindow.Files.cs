@@ -102,10 +102,6 @@ public partial class MainWindow
         else await Guard(() => work(files));
     }
 
-    // A double click on empty space opens nothing.
-    private static object? ClickedItem(ListView list, MouseButtonEventArgs e) =>
-        ItemsControl.ContainerFromElement(list, (DependencyObject)e.OriginalSource) is ListViewItem item ? item.Content : null;
-
     private Task OpenEntry(Entry? entry)
     {
         if (entry?.Folder is { } folder)
@@ -127,7 +123,7 @@ public partial class MainWindow
         Open(path);
     }
 
-    private async void OnOpenItem(object sender, MouseButtonEventArgs e) => await Guard(() => OpenEntry(ClickedItem(ItemList, e) as Entry));
+    private void OnOpenItem(object sender, MouseButtonEventArgs e) => OnOpenFileMenu(sender, e);
 
     private async void OnOpenFileMenu(object sender, RoutedEventArgs e) => await Guard(() => OpenEntry(ItemList.SelectedItem as Entry));
 
@@ -395,7 +391,7 @@ public partial class MainWindow
 
     private async void OnOpenMediaItem(object sender, MouseButtonEventArgs e)
     {
-        if (ClickedItem(MediaList, e) is not FileData file || MediaList.ItemsSource is not List<FileData> shown) return;
+        if (MediaList.SelectedItem is not FileData file || MediaList.ItemsSource is not List<FileData> shown) return;
         if (file.MimeType.StartsWith("audio/")) PlayAudio(shown, shown.IndexOf(file));
         else await Guard(() => OpenCloudFile(file));
     }

@@ -38,10 +38,6 @@ public partial class MainWindow
         TransferKindFilter.ItemsSource = Enum.GetNames<JobKind>().Prepend("All").ToList();
         TransferStatusFilter.SelectedIndex = TransferKindFilter.SelectedIndex = 0;
         InboxPendingList.DisplayMemberPath = TrashList.DisplayMemberPath = nameof(FileData.Name);
-        InboxRuleExtBox.ToolTip = "Allowed extensions, e.g. jpg,png (empty: any)";
-        InboxRuleMaxFileMbBox.ToolTip = "Largest file in MB (empty: no limit)";
-        InboxRuleMaxFilesBox.ToolTip = "Most files (empty: no limit)";
-        InboxRuleTtlHoursBox.ToolTip = "Hours to live (empty: no limit)";
         SyncLiveBox.IsChecked = App.Settings.SyncLive;
         BackupRecentPanel.Visibility = SyncRecentPanel.Visibility = Visibility.Collapsed; // until a row is selected
         ShowTransfers();
