@@ -113,7 +113,7 @@ sealed class Stub(WebApplication app)
     public Account? Auth(HttpContext h) => _tokens.GetValueOrDefault(h.Request.Headers.Authorization.ToString().Replace("Bearer ", ""));
     static Fail No(int code, string message) => new(code, message);
 
-    static string Mime(string name) => _types.TryGetContentType(name, out var t) && t.Split('/')[0] is "image" or "video" or "audio" ? t : "application/octet-stream";
+    static string Mime(string name) => _types.TryGetContentType(name, out var t) ? t : "application/octet-stream";
     static string NewKey(string? name) => Guid.NewGuid().ToString("N") + new string(Path.GetExtension(name ?? "").Where(ch => ch == '.' || char.IsAsciiLetterOrDigit(ch)).ToArray());
     string P(string key) => Path.Combine(_dir, key);
     string Sig(string s) => Convert.ToHexString(HMACSHA256.HashData(_secret, Encoding.UTF8.GetBytes(s)))[..32];

@@ -19,9 +19,10 @@ public partial class MainWindow
 
     private void InitJobs()
     {
-        Action<string> backup = t => Ui(() => BackupNotice.Text = t);
-        Action<string?> vault = t => Ui(() => VaultNotice.Text = t ?? "");
-        Action<string> sync = t => Ui(() => SyncNotice.Text = t);
+        // Each notice shows on its tab and in the status line.
+        Action<string> backup = t => Ui(() => ShowNotice(BackupNotice.Text = t));
+        Action<string?> vault = t => Ui(() => ShowNotice(VaultNotice.Text = t ?? ""));
+        Action<string> sync = t => Ui(() => ShowNotice(SyncNotice.Text = t));
         BackupEngine.Notice += backup;
         VaultEngine.Notice += vault;
         SyncEngine.Notice += sync;
@@ -412,7 +413,7 @@ public partial class MainWindow
         return Task.CompletedTask;
     }
 
-    // Worker thread, every progress tick: one repaint pending at most, only while the tab is open.
+    // Worker thread, every progress tick: one repaint pending at most; the list only while its tab is open.
     private void OnQueueChanged()
     {
         if (_transfersPending) return;
@@ -420,6 +421,7 @@ public partial class MainWindow
         Ui(() =>
         {
             _transfersPending = false;
+            ShowStatus();
             if (MainTabs.SelectedItem is TabItem { Header: "Transfers" }) ShowTransfers();
         });
     }

@@ -32,16 +32,7 @@ public partial class MainWindow
         AudioVolumeSlider.Maximum = 1;
         AudioVolumeSlider.Value = App.Settings.AudioVolume;
         _audioTimer.Tick += OnAudioTick;
-        Action<string?> notice = m => Ui(() => ShowNotice(m));
-        Action queue = () => Ui(ShowStatus);
-        BackupEngine.Notice += notice; SyncEngine.Notice += notice; VaultEngine.Notice += notice;
-        App.Queue.Changed += queue;
-        Closed += (_, _) => // the static events outlive this window
-        {
-            BackupEngine.Notice -= notice; SyncEngine.Notice -= notice; VaultEngine.Notice -= notice;
-            App.Queue.Changed -= queue;
-            AudioEngine.Dispose();
-        };
+        Closed += (_, _) => AudioEngine.Dispose(); // engine notices and queue progress come through InitJobs
         _ = Guard(ShowAccount, StatusLine);
     }
 
