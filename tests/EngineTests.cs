@@ -68,11 +68,14 @@ public class EngineTests
     public async Task Backup_skips_a_file_over_the_plan_limit_with_a_notice()
     {
         await Server.SignInNewAccountAsync();
-        await Server.PostAsync("/_stub/plan", new { name = "Tiny", storage_bytes = 1L << 30, max_file_bytes = 10, vault = false });
+        // Either small file fits the quota, not both: one is skipped, not queued for the server to refuse.
+        await Server.PostAsync("/_stub/plan", new { name = "Tiny", storage_bytes = 8, max_file_bytes = 10, vault = false });
         await App.RefreshMeAsync();
-        var dir = Server.Folder(("small.txt", "12345"), ("big.txt", new string('x', 100)));
-        Assert.Contains("skipped", await BackupAsync(Job(dir)));
-        Assert.Equal(["small.txt"], await Server.NamesAsync(await MirrorAsync(dir)));
+        var dir = Server.Folder(("small.txt", "12345"), ("other.txt", "67890"), ("big.txt", new string('x', 100)));
+        var job = Job(dir);
+        Assert.Contains("skipped", await BackupAsync(job));
+        Assert.Contains(Assert.Single(await Server.NamesAsync(await MirrorAsync(dir))), new[] { "small.txt", "other.txt" });
+        Assert.All(App.Queue.Items.Where(t => t.JobId == job.Id), t => Assert.Equal("Done", t.Status));
     }
 
     [Fact]
@@ -120,20 +123,24 @@ public class EngineTests
     public async Task Vault_is_locked_until_unlocked_then_uploads_encrypted_under_Vault()
     {
         await Server.SignInNewAccountAsync();
-        await Server.PostAsync("/_stub/plan", new { name = "Pro", storage_bytes = 1L << 30, max_file_bytes = 1L << 30, vault = true });
+        // Either file fits the quota, encrypted too, but not both together.
+        await Server.PostAsync("/_stub/plan", new { name = "Pro", storage_bytes = 190, max_file_bytes = 1L << 30, vault = true });
         await App.RefreshMeAsync();
-        var vault = Job(Server.Folder(("diary.txt", "dear diary")), "vault pass");
+        var vault = Job(Server.Folder(("diary.txt", new string('d', 100)), ("notes.txt", new string('n', 100))), "vault pass");
         string? notice = null;
         Action<string?> onNotice = n => notice = n;
         VaultEngine.Notice += onNotice;
-        try { await VaultEngine.RunAsync(vault, App.Queue); }
+        try
+        {
+            await VaultEngine.RunAsync(vault, App.Queue);
+            Assert.Contains("locked", notice);
+            EncryptionKeyCache.Set(vault.Id, "vault pass");
+            await VaultEngine.RunAsync(vault, App.Queue);
+        }
         finally { VaultEngine.Notice -= onNotice; }
-        Assert.Contains("locked", notice);
-
-        EncryptionKeyCache.Set(vault.Id, "vault pass");
-        await VaultEngine.RunAsync(vault, App.Queue);
+        Assert.Contains("skipped", notice);
         await Server.DrainAsync();
-        Assert.Equal(["diary.txt.enc"], await Server.NamesAsync((await App.Api.EnsurePathAsync("Vault")).Uuid));
+        Assert.Contains(Assert.Single(await Server.NamesAsync((await App.Api.EnsurePathAsync("Vault")).Uuid)), new[] { "diary.txt.enc", "notes.txt.enc" });
     }
 
     [Fact]

@@ -25,7 +25,12 @@ public static class SyncEngine
     {
         var changes = await App.Api.GetChangesAsync(pair.CloudFolderUuid, full ? null : pair.Cursor);
         var state = SyncState.Load(pair.Id);
-        string Local(string rel) => Path.Combine(pair.LocalPath, rel);
+        var root = Path.GetFullPath(pair.LocalPath);
+        string Local(string rel) // a server path never reaches outside the pair's folder
+        {
+            var path = Path.GetFullPath(Path.Combine(root, rel));
+            return path.StartsWith(Path.TrimEndingDirectorySeparator(root) + Path.DirectorySeparatorChar) ? path : throw new IOException($"{rel} is outside {root}");
+        }
 
         Directory.CreateDirectory(pair.LocalPath);
         foreach (var folder in changes.Data.Folders)

@@ -164,6 +164,7 @@ public static class BackupEngine
             // Mark in-flight BEFORE the queue can possibly complete, so a change for the same
             // path can never skip this upload as "unchanged" while it's still pending.
             state.MarkInFlight(relPath, sizeAtQueue, writeTimeAtQueue);
+            remaining -= sizeAtQueue; // this run's own queue counts against the quota
 
             queue.Enqueue(new TransferItem
             {
@@ -174,7 +175,7 @@ public static class BackupEngine
                 JobId = job.Id,
                 OnFinished = (ok, result) =>
                 {
-                    if (ok) { state.MarkUploaded(relPath, sizeAtQueue, writeTimeAtQueue, result?.Sha256, result?.FileUuid); remaining -= sizeAtQueue; }
+                    if (ok) { state.MarkUploaded(relPath, sizeAtQueue, writeTimeAtQueue, result?.Sha256, result?.FileUuid); }
                     else state.ClearInFlight(relPath, sizeAtQueue, writeTimeAtQueue);
                     if (tempDirToCleanup != null) { try { Directory.Delete(tempDirToCleanup, true); } catch { } }
                 },

@@ -55,7 +55,7 @@ public sealed class BackupScheduler
         if (mode == "daily")
         {
             if (DateTime.Now.Hour != App.Settings.DailyHour) return false;
-            return last is null || now.Date > last.Value.Date; // not already run today
+            return last is null || DateTime.Now.Date > last.Value.ToLocalTime().Date; // not already run today (local day)
         }
         return false;
     }

@@ -112,6 +112,7 @@ public static class VaultEngine
             // Mark it in-flight now; only a confirmed upload turns the marker
             // into a real record.
             state.MarkInFlight(relPath, sizeAtQueue, writeTimeAtQueue);
+            remaining -= sizeAtQueue; // keep counting this pass's own queue against the quota
 
             queue.Enqueue(new TransferItem
             {
@@ -124,7 +125,6 @@ public static class VaultEngine
                     if (ok)
                     {
                         state.MarkUploaded(relPath, sizeAtQueue, writeTimeAtQueue, result?.Sha256, result?.FileUuid);
-                        remaining -= sizeAtQueue; // keep counting this pass's own queue against the quota
                     }
                     else
                     {
