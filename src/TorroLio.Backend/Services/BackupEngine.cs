@@ -175,7 +175,7 @@ public static class BackupEngine
                 JobId = job.Id,
                 OnFinished = (ok, result) =>
                 {
-                    if (ok) { state.MarkUploaded(relPath, sizeAtQueue, writeTimeAtQueue, result?.Sha256, result?.FileUuid); }
+                    if (ok) state.MarkUploaded(relPath, sizeAtQueue, writeTimeAtQueue, result?.Sha256, result?.FileUuid);
                     else state.ClearInFlight(relPath, sizeAtQueue, writeTimeAtQueue);
                     if (tempDirToCleanup != null) { try { Directory.Delete(tempDirToCleanup, true); } catch { } }
                 },
